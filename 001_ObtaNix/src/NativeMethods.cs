@@ -1,0 +1,21 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace ObtaNix
+{
+    internal class NativeMethods
+    {
+        public const int HWND_BROADCAST = 0xffff;
+        /// <summary>
+        /// Registered by name, so every process asking for "WM_SHOWME" gets the same message id to
+        /// post with HWND_BROADCAST.
+        /// </summary>
+        public static readonly int WM_SHOWME = RegisterWindowMessage("WM_SHOWME");
+
+        [DllImport("user32")]
+        public static extern bool PostMessage(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam);
+
+        [DllImport("user32")]
+        public static extern int RegisterWindowMessage(string message);
+    }
+}
