@@ -142,6 +142,26 @@ namespace ObtaNix
 				SetDarkTheme(true);
 		}
 
+		/// <summary>
+		/// Listens for WM_SHOWME, which a second start of the app posts.
+		/// </summary>
+		protected override void OnSourceInitialized(EventArgs e)
+		{
+			base.OnSourceInitialized(e);
+			System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle).AddHook(WndProc);
+		}
+
+		private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+		{
+			if (msg == NativeMethods.WM_SHOWME)
+			{
+				if (WindowState == WindowState.Minimized)
+					WindowState = WindowState.Normal;
+				Activate();
+			}
+			return IntPtr.Zero;
+		}
+
 		private void MainWindow_ContentRendered(object sender, EventArgs e)
 		{
 			ctrDays.SizeChanged += CtrDays_SizeChanged;
@@ -705,6 +725,7 @@ namespace ObtaNix
 				m_tv_user.OnEPGReceived += m_tv_user_OnEPGReceived;
 				m_tv_user.OnChannelsLoadComplete += M_tv_user_OnChannelsLoadComplete;
 				m_tv_user.OnLoginFailed += M_tv_user_OnLoginFailed;
+				m_tv_user.OnServiceNotFound += M_tv_user_OnServiceNotFound;
 				m_tv_user.OnConnectionFailed += M_tv_user_OnConnectionFailed;
 				m_tv_user.OnInvalidProtectedCode += M_tv_user_OnInvalidProtectedCode;
 				m_tv_user.OnCurrentEPGReceived += M_tv_user_OnCurrentEPGReceived;

@@ -698,7 +698,7 @@ namespace ObtaNix
             Utils.SetExecutionState();
             _lastPositionUpdate = DateTime.Now;
             // Assumes current_program is set whenever VLC reports positions.
-            if (vlcControl.Position > 0.98 && current_program.ProgramType == ProgType.REC)
+            if (vlcControl.Position > 0.98 && current_program.ProgramType == ProgType.Record)
             {
                 this.endRiched = true;
             }
@@ -884,7 +884,7 @@ namespace ObtaNix
             {
                 if (DateTime.Now - _lastPositionUpdate < _lastPositionUpdateInterval)
                 {
-                    if (current_program.ProgramType == ProgType.REC)
+                    if (current_program.ProgramType == ProgType.Record)
                     {
                         current_position = current_position.AddMilliseconds(tmr_progress_interval + 2);
                     }
@@ -1370,7 +1370,7 @@ namespace ObtaNix
         public void PlayPause()
         {
             if (current_program == null) { return; }
-            if (current_program.ProgramType == ProgType.REC)
+            if (current_program.ProgramType == ProgType.Record)
             {
                 if (vlcControl.State == Meta.Vlc.Interop.Media.MediaState.Playing)
                 {
@@ -1423,7 +1423,7 @@ namespace ObtaNix
         {
             if (current_program == null) { return; }
 
-            if (current_program.ProgramType == ProgType.REC)
+            if (current_program.ProgramType == ProgType.Record)
             {
                 if (vlcControl.State == Meta.Vlc.Interop.Media.MediaState.Playing)
                 {
@@ -1518,10 +1518,10 @@ namespace ObtaNix
             lblProgramName.Text = String.Format("{0} - {1}", current_program.Channel.ChannelName.ToUpper(), c);
 
 
-            btnForward.Visibility = Current.ProgramType == ProgType.REC ? Visibility.Visible : Visibility.Collapsed;
-            btnRewind.Visibility = Current.ProgramType == ProgType.REC ? Visibility.Visible : Visibility.Collapsed;
+            btnForward.Visibility = Current.ProgramType == ProgType.Record ? Visibility.Visible : Visibility.Collapsed;
+            btnRewind.Visibility = Current.ProgramType == ProgType.Record ? Visibility.Visible : Visibility.Collapsed;
             // Seeking and skip buttons exist only for recordings; live streams cannot be scrubbed.
-            pbProgress.IsEnabled = Current.ProgramType == ProgType.REC ? true : false;
+            pbProgress.IsEnabled = Current.ProgramType == ProgType.Record ? true : false;
 
             m_tsp_total = current_program.CurrentProgram.ProgEnd - current_program.CurrentProgram.ProgStart;
 
@@ -1538,7 +1538,7 @@ namespace ObtaNix
         {
             vlcControl.Stop();
             if (current_program == null) { return; }
-            if (current_program.ProgramType == ProgType.REC)
+            if (current_program.ProgramType == ProgType.Record)
             {
                 // Stop resets a recording's position to its start value, so the next play starts
                 // from there.
@@ -1561,7 +1561,7 @@ namespace ObtaNix
             System.Threading.Thread.Sleep(800);
             if (vlcControl.State == Meta.Vlc.Interop.Media.MediaState.Paused || vlcControl.State == Meta.Vlc.Interop.Media.MediaState.Playing)
             {
-                if (current_program.ProgramType == ProgType.REC)
+                if (current_program.ProgramType == ProgType.Record)
                 {
                     // The slider value, out of 1000, becomes an offset into the programme. For
                     // example, 250 of a 2 hour show gives 30 minutes after ProgStart, truncated to
