@@ -29,6 +29,8 @@ namespace ObtaNix
 			if (!isFirst)
 			{
 				NativeMethods.PostMessage((IntPtr)NativeMethods.HWND_BROADCAST, NativeMethods.WM_SHOWME, IntPtr.Zero, IntPtr.Zero);
+				// No MainWindow for this instance.
+				StartupUri = null;
 				Shutdown();
 				return;
 			}
