@@ -1,6 +1,5 @@
 using System;
 using System.Configuration;
-using System.IO;
 using System.Threading;
 using System.Windows;
 using TvCore;
@@ -19,8 +18,7 @@ namespace ObtaNix
 
 		/// <summary>
 		/// A second start asks the running instance to show itself and exits. Otherwise the
-		/// settings folder is made, since XmlSettings never creates it, and the service's address
-		/// is taken from the ApiUrl appSetting when there is one.
+		/// service's address is taken from the ApiUrl appSetting when there is one.
 		/// </summary>
 		protected override void OnStartup(StartupEventArgs e)
 		{
@@ -35,7 +33,6 @@ namespace ObtaNix
 				return;
 			}
 
-			Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obtanix"));
 			string apiUrl = ConfigurationManager.AppSettings["ApiUrl"];
 			if (!string.IsNullOrEmpty(apiUrl))
 				TvUser.ApiUrl = apiUrl;

@@ -265,13 +265,14 @@ namespace ObtaNix
         }
 
         /// <summary>
-        /// Overwrites the whole file; any write error is swallowed, so a missing obtanix folder
-        /// means nothing is stored.
+        /// Overwrites the whole file, making the obtanix folder first when it is missing; any write
+        /// error is swallowed.
         /// </summary>
         public void SaveSettings()
         {
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(_filepath));
                 XmlSerializer mySerializer = new XmlSerializer(Options.GetType());
                 using (StreamWriter myWriter = new StreamWriter(_filepath))
                 {

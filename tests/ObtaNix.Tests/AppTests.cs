@@ -36,15 +36,15 @@ namespace ObtaNix.Tests
     }
 
     /// <summary>
-    /// Each test works on a fresh XmlSettings, kept in a temporary ApplicationData folder.
+    /// Each test works on a fresh XmlSettings, kept in a temporary ApplicationData folder that
+    /// has no obtanix folder yet, as on a first run.
     /// </summary>
     public class XmlSettingsTests
     {
         static XmlSettingsTests()
         {
             string home = Path.Combine(Path.GetTempPath(), "obtanix-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
-            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obtanix"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(home).FullName);
         }
 
         private static XmlSettings Fresh()
@@ -93,6 +93,7 @@ namespace ObtaNix.Tests
             {
                 Epg("old", now.AddHours(-48)), Epg("recent", now.AddHours(-1)), Epg("kept", now.AddHours(-1000), "0")
             };
+            // The first save makes the missing obtanix folder, so the next instance reads the file.
             settings.SaveSettings();
             Assert.Equal(new[] { "recent", "kept" }, Fresh().Options.LastPrograms.Select(e => e.ProgName));
         }
