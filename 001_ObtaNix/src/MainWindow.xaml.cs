@@ -458,7 +458,7 @@ namespace ObtaNix
 			}
 			Console.WriteLine(Calendar2.SelectedDate.ToString());
 			popCalendar.IsPopupOpen = false;
-			current_epg_date = Calendar2.SelectedDate.Value;
+			current_epg_date = Calendar2.SelectedDate ?? current_epg_date;
 			dtDate.Text = current_epg_date.ToString("dd MMMM, dddd");
 			FillEpg(selected_channel, current_epg_date);
 		}
@@ -1421,16 +1421,16 @@ namespace ObtaNix
 			CheckCode(Ch);
 
 			CurrentInfo info = new CurrentInfo();
-			info.Channel = current_channel;
-			info.CurrentProgram = current_channel.EPG_CURRENT;
-			LiveInfo live = m_tv_user.GetLiveTranslation(current_channel, code);
+			info.Channel = Ch;
+			info.CurrentProgram = Ch.EPG_CURRENT;
+			LiveInfo live = m_tv_user.GetLiveTranslation(Ch, code);
 
 			if (live == null || live.URL.ToLower() == "protected")
 				return;
 
 			info.ProgramType = ProgType.Live;
 			info.URL = live.URL;
-			info.Position = current_channel.EPG_CURRENT.ProgStart;
+			info.Position = Ch.EPG_CURRENT.ProgStart;
 
 			myTvControl.Play(info);
             current_program = info;
@@ -1487,6 +1487,7 @@ namespace ObtaNix
                 if (lbi.DataContext is Channel)
                 {
                     ContextMenu ctx = this.FindResource("channelsContextMenu") as System.Windows.Controls.ContextMenu;
+                    ctx.Opened -= Cm_Opened;
                     ctx.Opened += Cm_Opened;
                     ctx.PlacementTarget = lbi;
                     ctx.IsOpen = true;
@@ -1497,6 +1498,7 @@ namespace ObtaNix
                     if (lbi.DataContext is EPGInfo)
                     {
                         ContextMenu ctx = this.FindResource("epgContextMenu") as System.Windows.Controls.ContextMenu;
+                        ctx.Opened -= CmEpg_Opened;
                         ctx.Opened += CmEpg_Opened;
                         ctx.PlacementTarget = lbi;
                         ctx.IsOpen = true;
@@ -1888,7 +1890,7 @@ namespace ObtaNix
 		{
 			if (SearchBox.Text.Trim() == "")
 				return;
-			if (_settings.Options.SearchItems.Count >= 10)
+			if (_settings.Options.SearchItems.Count >= 10 && !_settings.Options.SearchItems.Contains(SearchBox.Text))
 				_settings.Options.SearchItems.RemoveAt(0);
 
 			if (!_settings.Options.SearchItems.Contains(SearchBox.Text))
