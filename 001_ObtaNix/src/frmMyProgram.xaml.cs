@@ -70,6 +70,7 @@ namespace ObtaNix
             // Search results arrive through this event, and it is the only path that fills
             // dgvSearch.
             m_user.OnSearchResult += M_user_OnSearchResult;
+            this.Closed += (s, e) => m_user.OnSearchResult -= M_user_OnSearchResult;
             SearchBox.KeyDown += SearchBox_KeyDown;
             SearchBox.TextChanged += SearchBox_TextChanged;
         }
@@ -451,9 +452,9 @@ namespace ObtaNix
         {
             if (SearchBox.Text.Trim() == "")
                 return;
-            // The history holds at most 10 entries. When it is full, the oldest one is dropped
-            // before the duplicate check runs.
-            if (_settings.Options.SearchItems.Count >= 10)
+            // The history holds at most 10 entries. When it is full, a new entry drops the
+            // oldest one.
+            if (_settings.Options.SearchItems.Count >= 10 && !_settings.Options.SearchItems.Contains(SearchBox.Text))
                 _settings.Options.SearchItems.RemoveAt(0);
             if (!_settings.Options.SearchItems.Contains(SearchBox.Text))
                 _settings.Options.SearchItems.Add(SearchBox.Text);

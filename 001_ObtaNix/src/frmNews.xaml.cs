@@ -29,6 +29,7 @@ namespace ObtaNix
             if (m_user != null && m_user.IsLogedIn)
             {
                 m_user.OnNewsReceived += M_user_OnNewsReceived;
+                this.Closed += (s, a) => m_user.OnNewsReceived -= M_user_OnNewsReceived;
                 m_user.GetNewsAsync();
             }
                 

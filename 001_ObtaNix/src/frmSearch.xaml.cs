@@ -60,6 +60,7 @@ namespace ObtaNix
                 return;
             this.Loaded += FrmSearch_Loaded;
             m_user.OnSearchResult += M_user_OnSearchResult;
+            this.Closed += (s, e) => m_user.OnSearchResult -= M_user_OnSearchResult;
             SearchBox.KeyDown += SearchBox_KeyDown;
             SearchBox.TextChanged += SearchBox_TextChanged;
             SearchBox.Text = m_string;
@@ -169,10 +170,8 @@ namespace ObtaNix
         {
             if (SearchBox.Text.Trim() == "")
                 return;
-            // At most 10 recent terms are kept, the oldest being dropped first. The oldest is
-            // removed even when the text is already in the list, so a duplicate term can shrink
-            // the list by one.
-            if (_settings.Options.SearchItems.Count >= 10)
+            // At most 10 recent terms are kept; a new term drops the oldest first.
+            if (_settings.Options.SearchItems.Count >= 10 && !_settings.Options.SearchItems.Contains(SearchBox.Text))
                 _settings.Options.SearchItems.RemoveAt(0);
             if (!_settings.Options.SearchItems.Contains(SearchBox.Text))
                 _settings.Options.SearchItems.Add(SearchBox.Text);

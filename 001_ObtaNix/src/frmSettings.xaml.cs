@@ -286,9 +286,9 @@ namespace ObtaNix
                     if (_settings.Options.EQ != null)
                     {
                         var eq = new AudioEqualizer();
-                        // A stored preamp is kept only in (0, 12]; zero, negative or larger values
-                        // fall back to 12, even though the slider itself allows -12..12.
-                        var preamp = _settings.Options.EQ.PreAmp <= 12d && _settings.Options.EQ.PreAmp > 0d ? _settings.Options.EQ.PreAmp : 12d;
+                        // A stored preamp is kept in the slider's -12..12; other values fall back
+                        // to 12.
+                        var preamp = _settings.Options.EQ.PreAmp <= 12d && _settings.Options.EQ.PreAmp >= -12d ? _settings.Options.EQ.PreAmp : 12d;
                         eq.Preamp = (float)preamp;
                         // Bands beyond the slider count are skipped, so a stored array longer than
                         // the panel never indexes past the sliders.
@@ -368,6 +368,7 @@ namespace ObtaNix
             // The handler is attached before the request starts so the loaded event cannot be
             // missed.
             m_tv_user.OnSettingsLoaded += M_tv_user_OnSettingsLoaded;
+            this.Closed += (s, a) => m_tv_user.OnSettingsLoaded -= M_tv_user_OnSettingsLoaded;
 
             m_tv_user.GetSettingsAsync();
 

@@ -121,6 +121,10 @@ namespace ObtaNix
         /// never overlap.
         /// </summary>
         System.Threading.Timer m_tmr_progress;
+        /// <summary>
+        /// Set by Release under the m_tmr_progress lock; a running callback then does not re-arm.
+        /// </summary>
+        bool _released;
 
         DispatcherTimer m_timer_hide;
         DispatcherTimer m_timer_shift;
@@ -238,7 +242,7 @@ namespace ObtaNix
                     Thickness m = vlcControl.Margin;
                     // Bottom margin leaves room for the docked panel plus 20 px, for example 80 +
                     // 20 = 100, which matches the margin set in XAML.
-                    m.Bottom = pnlControls.Height + 20;
+                    m.Bottom = CTRL_HEIGHT + 20;
                     m.Left = 0;
                     vlcControl.Margin = m;
                     pnlControls.Opacity = 1;
@@ -449,9 +453,8 @@ namespace ObtaNix
                 AudioEqualizer f = new AudioEqualizer();
 
 
-                // Preamp is used only when it is in (0, 12]; otherwise 12 is used, including for
-                // zero and negative values.
-                double pream = _settings.Options.EQ.PreAmp<=12 && _settings.Options.EQ.PreAmp>0? _settings.Options.EQ.PreAmp : 12;
+                // Preamp is used when it is in -12..12; otherwise 12 is used.
+                double pream = _settings.Options.EQ.PreAmp<=12 && _settings.Options.EQ.PreAmp>=-12? _settings.Options.EQ.PreAmp : 12;
                     
                 f.Preamp = (float)pream;
 
@@ -861,14 +864,18 @@ namespace ObtaNix
         }
 
         /// <summary>
-        /// Saves the last program and stops the progress timer before disposing the player, so no
-        /// callback touches a disposed control; the VLC API state is then released for the whole
-        /// process.
+        /// Saves the last program and disposes the progress timer before disposing the player, so
+        /// no later callback touches a disposed control; the VLC API state is then released for
+        /// the whole process.
         /// </summary>
         public void Release()
         {
             FireSaveLast();
-            m_tmr_progress.Change(Timeout.Infinite, Timeout.Infinite);
+            lock (m_tmr_progress)
+            {
+                _released = true;
+                m_tmr_progress.Dispose();
+            }
             vlcControl.Stop();
             vlcControl.Dispose();
             Meta.Vlc.Wpf.ApiManager.ReleaseAll();
@@ -909,8 +916,11 @@ namespace ObtaNix
                 RestartRec();
             }
 
-            // Re-armed for a single run, so the next tick starts only after this one has finished.
-            m_tmr_progress.Change(tmr_progress_interval, Timeout.Infinite);
+            // Re-armed for a single run, so the next tick starts only after this one has finished;
+            // not once Release has disposed the timer.
+            lock (m_tmr_progress)
+                if (!_released)
+                    m_tmr_progress.Change(tmr_progress_interval, Timeout.Infinite);
         }
         /// <summary>
         /// Asks the owner to replay the recording from current_position, truncated to a whole
