@@ -864,9 +864,9 @@ namespace ObtaNix
         }
 
         /// <summary>
-        /// Saves the last program and disposes the progress timer before disposing the player, so
-        /// no later callback touches a disposed control; the VLC API state is then released for
-        /// the whole process.
+        /// Saves the last program and stops the progress timer, which a running callback then no
+        /// longer re-arms, before disposing the player; the VLC API state is then released for the
+        /// whole process.
         /// </summary>
         public void Release()
         {
@@ -874,7 +874,7 @@ namespace ObtaNix
             lock (m_tmr_progress)
             {
                 _released = true;
-                m_tmr_progress.Dispose();
+                m_tmr_progress.Change(Timeout.Infinite, Timeout.Infinite);
             }
             vlcControl.Stop();
             vlcControl.Dispose();
@@ -917,7 +917,7 @@ namespace ObtaNix
             }
 
             // Re-armed for a single run, so the next tick starts only after this one has finished;
-            // not once Release has disposed the timer.
+            // not once Release has stopped it.
             lock (m_tmr_progress)
                 if (!_released)
                     m_tmr_progress.Change(tmr_progress_interval, Timeout.Infinite);
