@@ -93,7 +93,7 @@ namespace ObtaNix
         /// Set once a recording passes 98% of its length; the progress timer then restarts it from
         /// current_position.
         /// </summary>
-        bool endRiched = false;
+        bool endReached = false;
 
         TvCore.CurrentInfo current_program;
 
@@ -150,7 +150,7 @@ namespace ObtaNix
         List<SubTitle> _subTitles;
 
         bool m_IsPressed = false;
-        Thickness _prevThikness;
+        Thickness _prevThickness;
 
         /// <summary>
         /// Handler is attached each time the setter runs; assigning the same user twice adds the
@@ -170,7 +170,7 @@ namespace ObtaNix
         }
         double m_shift = 0;
         bool _isBuffering = false;
-        Brush _backBruh;
+        Brush _backBrush;
 
         /// <summary>
         /// The EPG event can come from a worker thread, while the guide history is also read from
@@ -195,7 +195,6 @@ namespace ObtaNix
             {
                 if (epg.ChannelID == current_program.Channel.ChannelID && epg.EPG.Count > 0)
                 {
-                    var exist = current_program.Channel.EPG_HISTORY.Where(c => c.Date == epg.EPG[0].Date).FirstOrDefault();
                     current_program.Channel.EPG_HISTORY.AddRange(epg.EPG);
                 }
             }
@@ -225,7 +224,7 @@ namespace ObtaNix
                     pnlControls.VerticalAlignment = VerticalAlignment.Top;
                     // On first entry the panel is centred near the bottom. Later entries reuse the
                     // position it was last dragged to.
-                    if (_prevThikness == default(Thickness))
+                    if (_prevThickness == default(Thickness))
                     {
                         // Example: a 1920x1080 grid with a 660 wide panel gives a left margin of
                         // 960 - 330 - 20 = 610 and a top margin of 1080 - 105 = 975.
@@ -233,7 +232,7 @@ namespace ObtaNix
                     }
                     else
                     {
-                        pnlControls.Margin = _prevThikness;
+                        pnlControls.Margin = _prevThickness;
                     }
                 }
                 else
@@ -250,17 +249,17 @@ namespace ObtaNix
                     lblProgramName.Visibility = Visibility.Collapsed;
                     pnlControls.VerticalAlignment = VerticalAlignment.Bottom;
 
-                    Thickness thinkness = default(Thickness);
-                    thinkness.Left = 10;
-                    thinkness.Bottom = 10;
-                    thinkness.Right = 10;
+                    Thickness thickness = default(Thickness);
+                    thickness.Left = 10;
+                    thickness.Bottom = 10;
+                    thickness.Right = 10;
 
                     
-                    pnlControls.Margin = thinkness;
+                    pnlControls.Margin = thickness;
                     // Controls may be faded out from full screen mode, so they are made visible
                     // again before being docked.
                     ShowControls();
-                    this.Background = _backBruh;
+                    this.Background = _backBrush;
 
                 }
             }
@@ -286,7 +285,7 @@ namespace ObtaNix
             vlcControl.PreviewMouseMove += PnlControls_PreviewMouseMove;
             vlcControl.PreviewMouseUp += VlcControl_MouseUp;
             pbProgress.ValueChanged += PbProgress_ValueChanged;
-            _backBruh = this.Background;
+            _backBrush = this.Background;
             ReadSettings();
 
             mnuFullScreen.Click += MnuFullScreen_Click;
@@ -362,13 +361,13 @@ namespace ObtaNix
                 // recorded, so the panel does not jump.
                 if (_prevPoint.X != 0 || _prevPoint.Y != 0)
                 {
-                    Thickness t = new Thickness(pnlControls.Margin.Left, pnlControls.Margin.Top, pnlControls.Margin.Right, pnlControls.Margin.Bottom);
+                    Thickness t = pnlControls.Margin;
                     t.Left += dx;
                     t.Top += dy;
                     pnlControls.Margin = t;
                     // Remembered so that the next switch to full screen puts the panel back at
                     // this spot.
-                    _prevThikness = t;
+                    _prevThickness = t;
                 }
                 _prevPoint = current;
             }
@@ -703,7 +702,7 @@ namespace ObtaNix
             // Assumes current_program is set whenever VLC reports positions.
             if (vlcControl.Position > 0.98 && current_program.ProgramType == ProgType.Record)
             {
-                this.endRiched = true;
+                this.endReached = true;
             }
         }
 
@@ -715,19 +714,19 @@ namespace ObtaNix
         {
             List<AudioTrack> tracks = new List<AudioTrack>();
 
-            string ratios_settings = _settings.Options.AudioTracks;
-            if (ratios_settings != null)
+            string tracks_settings = _settings.Options.AudioTracks;
+            if (tracks_settings != null)
             {
-                string[] snapshot = ratios_settings.Split('&');
+                string[] snapshot = tracks_settings.Split('&');
                 foreach (string r in snapshot)
                 {
-                    string[] ratio_string = r.Split('=');
-                    if (ratio_string.Length == 2)
+                    string[] track_string = r.Split('=');
+                    if (track_string.Length == 2)
                     {
-                        AudioTrack ch_ratio = new AudioTrack();
-                        ch_ratio.ChannelID = ratio_string[0];
-                        ch_ratio.TrackName = ratio_string[1];
-                        tracks.Add(ch_ratio);
+                        AudioTrack ch_track = new AudioTrack();
+                        ch_track.ChannelID = track_string[0];
+                        ch_track.TrackName = track_string[1];
+                        tracks.Add(ch_track);
                     }
                 }
             }
@@ -793,7 +792,7 @@ namespace ObtaNix
 
         List<SubTitle> GetAllSavedSubTitles()
         {
-            List<SubTitle> tracks = new List<SubTitle>();
+            List<SubTitle> titles = new List<SubTitle>();
 
             string settings = _settings.Options.SubTitles;
             if (settings != null)
@@ -801,17 +800,17 @@ namespace ObtaNix
                 string[] snapshot = settings.Split('&');
                 foreach (string r in snapshot)
                 {
-                    string[] ratio_string = r.Split('=');
-                    if (ratio_string.Length == 2)
+                    string[] title_string = r.Split('=');
+                    if (title_string.Length == 2)
                     {
                         SubTitle s = new SubTitle();
-                        s.ChannelID = ratio_string[0];
-                        s.TitleID = ratio_string[1];
-                        tracks.Add(s);
+                        s.ChannelID = title_string[0];
+                        s.TitleID = title_string[1];
+                        titles.Add(s);
                     }
                 }
             }
-            return tracks;
+            return titles;
         }
         /// <summary>
         /// An empty string is treated like null, and both fall back to 16:9.
@@ -827,7 +826,7 @@ namespace ObtaNix
         /// </summary>
         Meta.Vlc.Wpf.AspectRatio GetRatioFromString(string Ratio)
         {
-            Meta.Vlc.Wpf.AspectRatio v = Meta.Vlc.Wpf.AspectRatio.Ratio169;
+            Meta.Vlc.Wpf.AspectRatio v = DEFAULT_RATIO;
             switch (Ratio)
             {
                 case "16:9":
@@ -910,8 +909,8 @@ namespace ObtaNix
                 }
             }
             // Checked on every tick, so a recording that has reached its end is restarted again on
-            // each tick until a new Play clears endRiched.
-            if (endRiched)
+            // each tick until a new Play clears endReached.
+            if (endReached)
             {
                 RestartRec();
             }
@@ -1211,13 +1210,13 @@ namespace ObtaNix
         void SaveAllSubTitles()
         {
             List<string> list = new List<string>();
-            foreach (var ratio in _subTitles)
+            foreach (var title in _subTitles)
             {
-                list.Add(string.Format("{0}={1}", ratio.ChannelID, ratio.TitleID));
+                list.Add(string.Format("{0}={1}", title.ChannelID, title.TitleID));
             }
 
-            string str_ratios = string.Join("&", list.ToArray());
-            _settings.Options.SubTitles = str_ratios;
+            string str_titles = string.Join("&", list.ToArray());
+            _settings.Options.SubTitles = str_titles;
             _settings.SaveSettings();
         }
 
@@ -1240,13 +1239,13 @@ namespace ObtaNix
         void SaveAllTracks()
         {
             List<string> list = new List<string>();
-            foreach (var ratio in _tracks)
+            foreach (var track in _tracks)
             {
-                list.Add(string.Format("{0}={1}", ratio.ChannelID, ratio.TrackName));
+                list.Add(string.Format("{0}={1}", track.ChannelID, track.TrackName));
             }
 
-            string str_ratios = string.Join("&", list.ToArray());
-            _settings.Options.AudioTracks = str_ratios;
+            string str_tracks = string.Join("&", list.ToArray());
+            _settings.Options.AudioTracks = str_tracks;
             _settings.SaveSettings();
         }
         void SetTrackID(int TrackID)
@@ -1336,25 +1335,19 @@ namespace ObtaNix
 
         string GetSavedRatio(string ChannelID)
         {
-            string ratio = "16:9";
             var r = _ratios.Where(t => t.ChannelID == ChannelID).FirstOrDefault();
-            ratio = r != null ? r.Ratio : ratio;
-            return ratio;
+            return r != null ? r.Ratio : "16:9";
 
         }
         string GetSavedTrackID(string ChannelID)
         {
-            string trackname = null;
             var r = _tracks.Where(t => t.ChannelID == ChannelID).FirstOrDefault();
-            trackname = r != null ? r.TrackName : trackname;
-            return trackname;
+            return r != null ? r.TrackName : null;
         }
         string GetSavedSubtitleID(string ChannelID)
         {
-            string trackname = null;
             var r = _subTitles.Where(t => t.ChannelID == ChannelID).FirstOrDefault();
-            trackname = r != null ? r.TitleID : trackname;
-            return trackname;
+            return r != null ? r.TitleID : null;
         }
         void SliderVolume_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
@@ -1517,7 +1510,7 @@ namespace ObtaNix
             FireSaveLast();
             _DraggingKnob = false;
 
-            endRiched = false;
+            endReached = false;
             vlcControl.Stop();
             vlcControl.VlcMediaPlayer.Media = null;
             current_program = Current;
@@ -1531,7 +1524,7 @@ namespace ObtaNix
             btnForward.Visibility = Current.ProgramType == ProgType.Record ? Visibility.Visible : Visibility.Collapsed;
             btnRewind.Visibility = Current.ProgramType == ProgType.Record ? Visibility.Visible : Visibility.Collapsed;
             // Seeking and skip buttons exist only for recordings; live streams cannot be scrubbed.
-            pbProgress.IsEnabled = Current.ProgramType == ProgType.Record ? true : false;
+            pbProgress.IsEnabled = Current.ProgramType == ProgType.Record;
 
             m_tsp_total = current_program.CurrentProgram.ProgEnd - current_program.CurrentProgram.ProgStart;
 
@@ -1577,7 +1570,7 @@ namespace ObtaNix
                     // example, 250 of a 2 hour show gives 30 minutes after ProgStart, truncated to
                     // a whole second.
                     double v = m_tsp_total.TotalMilliseconds;
-                    double val = GetSafeSliderVolume();
+                    double val = GetSafeSliderValue();
                     double rest = v * val / 1000;
 
                     TvShiftEventArgs args = new TvShiftEventArgs();
@@ -1591,7 +1584,7 @@ namespace ObtaNix
         /// <summary>
         /// Reads the slider through the dispatcher, because the caller runs on a worker thread.
         /// </summary>
-        double GetSafeSliderVolume()
+        double GetSafeSliderValue()
         {
             double vl = 0;
             System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (ThreadStart)delegate
@@ -1618,7 +1611,7 @@ namespace ObtaNix
 
             if (Current == null) { _DraggingKnob = false; return; }
             if (Current.URL == null || !Current.URL.StartsWith("http")) { _DraggingKnob = false; return; }
-            endRiched = false;
+            endReached = false;
             current_program = Current;
             m_tsp_total = current_program.CurrentProgram.ProgEnd - current_program.CurrentProgram.ProgStart;
             current_position = Current.Position;
