@@ -33,13 +33,13 @@ namespace ObtaNix
 		private double _moveMargin;
 		private double _chanAnimWidth;
 		private string       ps            = "enEN1234";
-		private double       m_font_icnrement;
+		private double       m_font_increment;
 		private List<MyDay>  myDays        = new List<MyDay>();
-		private double       m_font_epg_icnrement;
+		private double       m_font_epg_increment;
 		private bool         isDayDragging;
 		private bool         _isChannelsClicked = false;
 
-		private TimeSpan     tspRecorEnable = TimeSpan.FromMinutes(7);
+		private TimeSpan     tspRecordEnable = TimeSpan.FromMinutes(7);
 		private ContextMenu  mnuChannels = null;
 
 		private bool _shown = false;
@@ -259,9 +259,8 @@ namespace ObtaNix
 		/// </summary>
 		private void LoadAppSettings()
 		{
-			Point loc = new Point(10, 10);
-			this.Left = loc.X;
-			this.Top = loc.Y;
+			this.Left = 10;
+			this.Top = 10;
 
             int channelsSplitterPosition = _settings.Options.ChannelsSplitterPosition;
 			channelsSplitterPosition = (channelsSplitterPosition == 0 || channelsSplitterPosition > 1024) ? 350 : channelsSplitterPosition;
@@ -286,8 +285,8 @@ namespace ObtaNix
 				Width = width;
 				Height = height;
 			}
-			m_font_icnrement = (Math.Abs(_settings.Options.Delta_Font_Channels) <= m_font_max_increment) ? _settings.Options.Delta_Font_Channels : 0; ;
-			m_font_epg_icnrement = (Math.Abs(_settings.Options.Delta_Font_Epg) <= m_font_max_increment) ? _settings.Options.Delta_Font_Epg : 0; ;
+			m_font_increment = (Math.Abs(_settings.Options.Delta_Font_Channels) <= m_font_max_increment) ? _settings.Options.Delta_Font_Channels : 0;
+			m_font_epg_increment = (Math.Abs(_settings.Options.Delta_Font_Epg) <= m_font_max_increment) ? _settings.Options.Delta_Font_Epg : 0;
 			
 			SetFontLabel();
 			SetFontEpgLabel();
@@ -338,7 +337,7 @@ namespace ObtaNix
 
 				if (item.DataContext is Channel)
 				{
-					if (current_category != null && current_category.ID == "-1")
+					if (current_category != null && current_category.ID == TvUser.FavoritesID)
 					{
 						Point position = e.GetPosition(null);
 						Vector vv = _startPoint - position;
@@ -367,7 +366,7 @@ namespace ObtaNix
 		{
 			if (sender is ListBoxItem && (sender as ListBoxItem).DataContext is Channel)
 			{
-				if (current_category != null && current_category.ID == "-1")
+				if (current_category != null && current_category.ID == TvUser.FavoritesID)
 				{
 					_startPoint = e.GetPosition(null);
 					_isChannelsClicked = true;
@@ -384,7 +383,7 @@ namespace ObtaNix
 			if (Source == null || Target == null)
 				return;
 
-			if (current_category == null || current_category.ID != "-1")
+			if (current_category == null || current_category.ID != TvUser.FavoritesID)
 				return;
 
 			var sourceIndex = dgvChannels.Items.IndexOf(Source);
@@ -482,11 +481,11 @@ namespace ObtaNix
 		{
 			if (e.AddedItems.Count > 0)
 			{
-				Channel cat = e.AddedItems[0] as Channel;
-				if (cat != null)
+				Channel channel = e.AddedItems[0] as Channel;
+				if (channel != null)
 				{
-					current_channel = cat;
-					selected_channel = cat;
+					current_channel = channel;
+					selected_channel = channel;
 					dgvEpg.ItemsSource = null;
 					FillEpg(current_channel, current_epg_date);
 				}
@@ -536,7 +535,7 @@ namespace ObtaNix
 				{
 					current_epg[i].Status = EpgStatus.Current;
 					if (current_channel.RegHours != null && current_channel.RegHours != "" && current_channel.RegHours != "0" &&
-						DateNow - current_epg[i].ProgStart > tspRecorEnable)
+						DateNow - current_epg[i].ProgStart > tspRecordEnable)
 						current_epg[i].HasRecord = true;
 
 					//вычисляем прогресс текущей передачи
@@ -636,7 +635,7 @@ namespace ObtaNix
 
 					if (m_tv_user != null)
 					{
-						if (cat.ID != "-1")
+						if (cat.ID != TvUser.FavoritesID)
 						{
 							progressChannels.Visibility = Visibility.Visible;
 							m_tv_user.LoadChannelsAsync(cat);
@@ -801,11 +800,11 @@ namespace ObtaNix
 		{
 			Application.Current.Dispatcher.Invoke(new Action(() =>
 			{
-				PupulateLogo(Args.Logo);
+				PopulateLogo(Args.Logo);
 			}));
 		}
 
-		private void PupulateLogo(ChannelImage Logo)
+		private void PopulateLogo(ChannelImage Logo)
 		{
 			if (m_tv_user == null || m_tv_user.AllCategories == null)
 				return;
@@ -1274,11 +1273,10 @@ namespace ObtaNix
 
 		private void mnuAddMyProgs2_Click(object sender, RoutedEventArgs e)
 		{
-			EPGInfo item = dgvEpg.SelectedItem as EPGInfo;
-			if (item == null)
+			EPGInfo epg = dgvEpg.SelectedItem as EPGInfo;
+			if (epg == null)
 				return;
 
-			var epg = item;
 			XmlSettings.EpgSerialized ep = new XmlSettings.EpgSerialized();
 			ep.ChannelID = current_channel.ChannelID;
 			ep.ChannelName = current_channel.ChannelName;
@@ -1336,10 +1334,10 @@ namespace ObtaNix
 
 		private void dgvEpg_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
 		{
-			var itemelected = VisualUpwardSearch(e.OriginalSource as DependencyObject);
-			if (itemelected != null)
+			var itemSelected = VisualUpwardSearch(e.OriginalSource as DependencyObject);
+			if (itemSelected != null)
 			{
-				itemelected.Focus();
+				itemSelected.Focus();
 				e.Handled = true;
 			}
 		}
@@ -1518,7 +1516,7 @@ namespace ObtaNix
                 var mnuAddMyProgs2 = (MenuItem)LogicalTreeHelper.FindLogicalNode(cm, "mnuAddMyProgs2");
                 Label fntIncerment2 = (Label)LogicalTreeHelper.FindLogicalNode(mnuChannels, "fntIncerment2");
 
-                string str = m_font_epg_icnrement > 0 ? string.Format("+{0}", m_font_epg_icnrement) : m_font_epg_icnrement.ToString();
+                string str = m_font_epg_increment > 0 ? string.Format("+{0}", m_font_epg_increment) : m_font_epg_increment.ToString();
                 fntIncerment2.Content = str;
 
                 mnuPlayLive.Visibility = Visibility.Collapsed;
@@ -1538,7 +1536,7 @@ namespace ObtaNix
                     if (epg.Status == EpgStatus.Current)
                     {
                         mnuPlayLive.Visibility = Visibility.Visible;
-                        if (hasRec && (DateNow - epg.ProgStart > tspRecorEnable))
+                        if (hasRec && (DateNow - epg.ProgStart > tspRecordEnable))
                             mnuPlayRecord.Visibility = Visibility.Visible;
                     }
                 }
@@ -1557,7 +1555,7 @@ namespace ObtaNix
 				var mnuAddMyProgs = (MenuItem)LogicalTreeHelper.FindLogicalNode(cm, "mnuAddMyProgs");
 				Label fntIncerment = (Label)LogicalTreeHelper.FindLogicalNode(mnuChannels, "fntIncerment");
 
-				string str = m_font_icnrement > 0 ? string.Format("+{0}", m_font_icnrement) : m_font_icnrement.ToString();
+				string str = m_font_increment > 0 ? string.Format("+{0}", m_font_increment) : m_font_increment.ToString();
 				fntIncerment.Content = str;
 
 				if (!m_tv_user.IsChannelFavorite(current_channel.ChannelID))
@@ -1579,7 +1577,7 @@ namespace ObtaNix
 					EPGInfo epg = current_channel.EPG_CURRENT;
 					if (epg.ProgName != null && epg.ProgName != "")
 					{
-						if (DateNow - epg.ProgStart > tspRecorEnable)
+						if (DateNow - epg.ProgStart > tspRecordEnable)
 							mnuRecordPlay.Visibility = Visibility.Visible;
 						else 
                             mnuRecordPlay.Visibility = Visibility.Collapsed;
@@ -1713,7 +1711,7 @@ namespace ObtaNix
 			ch.ChannelName = Args.EPG.ChannelName;
 			ch.Protected = Args.EPG.Protected;
 			ch.RegHours = Args.EPG.RegHours;
-			bool isLive = (DateNow - Args.EPG.CurrentPosition < tspRecorEnable);
+			bool isLive = (DateNow - Args.EPG.CurrentPosition < tspRecordEnable);
 			current_channel = ch;
 			PlayEpG(info, isLive, Args.PlayFromLastPosition);
 		}
@@ -1768,74 +1766,74 @@ namespace ObtaNix
 
 		private void btnFontUp_Click(object sender, RoutedEventArgs e)
 		{
-			double delta = m_font_icnrement + 0.5;
+			double delta = m_font_increment + 0.5;
 			if (Math.Abs(delta) > m_font_max_increment)
 				return;
 
-			m_font_icnrement = delta;
+			m_font_increment = delta;
 			SetFontLabel();
 		}
 
 		private void SetFontLabel()
 		{
-			this.Resources["fntChannelChannelName"] = (base_channel_font_size + m_font_icnrement);
-			this.Resources["fntChannelProgramName"] = (base_channel_program_font_size + m_font_icnrement);
-			this.Resources["fntChannelTime"] = (base_channel_time_font_size + m_font_icnrement);
+			this.Resources["fntChannelChannelName"] = (base_channel_font_size + m_font_increment);
+			this.Resources["fntChannelProgramName"] = (base_channel_program_font_size + m_font_increment);
+			this.Resources["fntChannelTime"] = (base_channel_time_font_size + m_font_increment);
 			if (mnuChannels == null)
 				return;
 
 			Label fntIncerment = (Label)LogicalTreeHelper.FindLogicalNode(mnuChannels, "fntIncerment");
-			string str = m_font_icnrement > 0 ? string.Format("+{0}", m_font_icnrement) : m_font_icnrement.ToString();
+			string str = m_font_increment > 0 ? string.Format("+{0}", m_font_increment) : m_font_increment.ToString();
 			if (fntIncerment != null)
 				fntIncerment.Content = str;
-			_settings.Options.Delta_Font_Channels = m_font_icnrement;
+			_settings.Options.Delta_Font_Channels = m_font_increment;
 			_settings.SaveSettings();
 		}
 
 		private void btnFontDown_Click(object sender, RoutedEventArgs e)
 		{
-			double delta = m_font_icnrement - 0.5;
+			double delta = m_font_increment - 0.5;
 			if (Math.Abs(delta) > m_font_max_increment)
 				return;
 
-			m_font_icnrement = delta;
+			m_font_increment = delta;
 			SetFontLabel();
 		}
 
 		private void SetFontEpgLabel()
 		{
-			this.Resources["fntEpgChannelName"] = (base_epg_font_size + m_font_epg_icnrement);
-			this.Resources["fntEpgProgramName"] = (base_epg_program_font_size + m_font_epg_icnrement);
-			this.Resources["fntEpgTime"] = (base_epg_time_font_size + m_font_epg_icnrement);
+			this.Resources["fntEpgChannelName"] = (base_epg_font_size + m_font_epg_increment);
+			this.Resources["fntEpgProgramName"] = (base_epg_program_font_size + m_font_epg_increment);
+			this.Resources["fntEpgTime"] = (base_epg_time_font_size + m_font_epg_increment);
 			if (mnuChannels == null)
 				return;
 
 			Label fntIncerment2 = (Label)LogicalTreeHelper.FindLogicalNode(mnuChannels, "fntIncerment2");
-			string str = m_font_epg_icnrement > 0 ? string.Format("+{0}", m_font_epg_icnrement) : m_font_epg_icnrement.ToString();
+			string str = m_font_epg_increment > 0 ? string.Format("+{0}", m_font_epg_increment) : m_font_epg_increment.ToString();
 			if (fntIncerment2 != null)
 				fntIncerment2.Content = str;
 
-			_settings.Options.Delta_Font_Epg = m_font_epg_icnrement;
+			_settings.Options.Delta_Font_Epg = m_font_epg_increment;
 			_settings.SaveSettings();
 		}
 
 		private void btnEpgFontUp_Click(object sender, RoutedEventArgs e)
 		{
-			double delta = m_font_epg_icnrement + 0.5;
+			double delta = m_font_epg_increment + 0.5;
 			if (Math.Abs(delta) > m_font_max_increment)
 				return;
 
-			m_font_epg_icnrement = delta;
+			m_font_epg_increment = delta;
 			SetFontEpgLabel();
 		}
 
 		private void btnEpgFontDown_Click(object sender, RoutedEventArgs e)
 		{
-			double delta = m_font_epg_icnrement - 0.5;
+			double delta = m_font_epg_increment - 0.5;
 			if (Math.Abs(delta) > m_font_max_increment)
 				return;
 
-			m_font_epg_icnrement = delta;
+			m_font_epg_increment = delta;
 			SetFontEpgLabel();
 		}
 
