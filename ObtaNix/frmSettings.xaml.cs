@@ -72,7 +72,7 @@ namespace ObtaNix
             {
                 var opts = new List<string>();
                 // "Вручную" must match exactly the string compared in SetEqControls, the slider
-                // handlers and SetEqulizer. Renaming it here alone treats manual mode as a preset
+                // handlers and SetEqualizer. Renaming it here alone treats manual mode as a preset
                 // and breaks Enum.Parse.
                 opts.Add("Вручную");
                 
@@ -189,7 +189,7 @@ namespace ObtaNix
                 {
                     if (sliders[b] == sld)
                     {
-                        SetEqulizerManual(b);
+                        SetEqualizerManual(b);
                     }
                 }
             }
@@ -217,11 +217,11 @@ namespace ObtaNix
             pnlEq.IsEnabled = eq_name=="Вручную" ;
             pnlPreamp.IsEnabled = pnlEq.IsEnabled;
             _settings.Options.EQ.IsActive = true;
-            SetEqulizer();
+            SetEqualizer();
 
         }
 
-        private void SetEqulizerManual(int Band)
+        private void SetEqualizerManual(int Band)
         {
 
 
@@ -257,7 +257,7 @@ namespace ObtaNix
             }
 
         }
-        private void SetEqulizer()
+        private void SetEqualizer()
         {
             var eq_name =  (string)cmbEQ.SelectedItem;
             _settings.Options.EQ.EqPreset = eq_name;
@@ -350,7 +350,7 @@ namespace ObtaNix
         private void CmbEQ_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             SetEqControls();
-            SetEqulizer();
+            SetEqualizer();
         }
 
         private void DgvMenu_SelectionChanged(object sender, SelectionChangedEventArgs e)
