@@ -60,9 +60,8 @@ namespace ObtaNix
                 if (ProgStart.Date == DateTime.Now.Date.AddDays(-1)) day = "Вчера";
             else
                     if (ProgStart.Date == DateTime.Now.Date.AddDays(1)) day = "Завтра";
-            if (day != "") day = $"{day}";
-            else
-            day = ProgStart.ToString("dddd dd MMMM");
+            if (day == "")
+                day = ProgStart.ToString("dddd dd MMMM");
 
             var progDuration = "";
             // Only programmes over two hours switch to hours and minutes; ts.Hours drops whole

@@ -74,7 +74,7 @@ namespace ObtaNix
         private string _filename = "ObtaNix.config";
         private string _filepath;
         private int MIN_BUFFER_SIZE = 500;
-        private int MAX_BUFFERSIZE = 10000;
+        private int MAX_BUFFER_SIZE = 10000;
 
         /// <summary>
         /// Resets volume, categories and layout to defaults and writes the file, used when the
@@ -117,7 +117,7 @@ namespace ObtaNix
             if (Options.LAST_PROGS_MAX_NUM == 0) Options.LAST_PROGS_MAX_NUM = 10;
             if (Options.MY_PROGS_MAX_NUM == 0) Options.MY_PROGS_MAX_NUM = 100;
             // Buffer sizes outside 500..10000, including a missing value of 0, fall back to 2000.
-            if (Options.BufferSize < MIN_BUFFER_SIZE || Options.BufferSize > MAX_BUFFERSIZE)
+            if (Options.BufferSize < MIN_BUFFER_SIZE || Options.BufferSize > MAX_BUFFER_SIZE)
                 Options.BufferSize = 2000;
             // Empty categories are treated as a damaged or fresh file and reset the layout and
             // volume too.
