@@ -396,11 +396,6 @@ namespace ObtaNix
                 _myProgs.Remove(eFound);
             _myProgs.Add(Epg);
             popupChannels.IsOpen = false;
-            // The first watched item and its container are looked up here, but the popup is
-            // centred on the tab control instead.
-            var itm = dgvLast.Items[0];
-            var EpgC = dgvLast.ItemContainerGenerator.
-                     ContainerFromItem(itm) as ListBoxItem;
             popText.Text = "Добавлено в мои передачи !";
             popupChannels.PlacementTarget = tabMain;
             popupChannels.PopupAnimation = PopupAnimation.Slide;
