@@ -1137,7 +1137,7 @@ namespace ObtaNix
             return;
         }
 
-        void VlcControl_OnMyRightMouseleClick(MouseButtonEventArgs e)
+        void VlcControl_OnMyRightMouseClick(MouseButtonEventArgs e)
         {
             OpenOptionsMenu();
 
